@@ -16,7 +16,7 @@ namespace VELSAFEN.Web.Scraper
             // is nothing to report, so the dialog is aborted with code 15020.
             if (currentDoc.DocumentNode.SelectNodes((@"//tr[@class=""tablesaldeso""]")) == null)
             {
-                throw new ScraperExceptions.ScrapeException((@"15020"), (@"Anderes Problem bei HKSAL während eines HVPD.\nVermutlich zu viele (nicht aktualisierte) HVPDs verschickt."));
+                throw new ScrapeException((@"15020"), (@"Anderes Problem bei HKSAL während eines HVPD.\nVermutlich zu viele (nicht aktualisierte) HVPDs verschickt."));
             }
 
             HtmlNodeCollection hkvvbResults = currentDoc.DocumentNode.SelectNodes((@"//tr[@class=""tablesaldeso""]"));
@@ -281,7 +281,7 @@ namespace VELSAFEN.Web.Scraper
 
             if (selectedIban == null)
             {
-                throw new ScraperExceptions.ScrapeException((@"UnrecoverableRequestFehler"), (@"Dieses Konto steht nicht zur Überweisung zur Verfügung"));
+                throw new ScrapeException((@"UnrecoverableRequestFehler"), (@"Dieses Konto steht nicht zur Überweisung zur Verfügung"));
             }
 
             Order overriddenOrderData = new Order(sepaMessage.Orders[0], null);
@@ -293,7 +293,7 @@ namespace VELSAFEN.Web.Scraper
             }
             else if ((currentBankCode) != (overriddenOrderData.Iban))
             {
-                throw new ScraperExceptions.ScrapeException((@"UnrecoverableRequestFehler"), (@"Dieses Konto steht nicht zur Überweisung zur Verfügung"));
+                throw new ScrapeException((@"UnrecoverableRequestFehler"), (@"Dieses Konto steht nicht zur Überweisung zur Verfügung"));
             }
 
             string currentReference = currentDoc.SafeGetElementById((@"pulltxtPseudoCode")).GetAttributeValue((@"value"), "");
@@ -303,12 +303,12 @@ namespace VELSAFEN.Web.Scraper
             }
             else if ((currentReference) != (overriddenOrderData.Bic))
             {
-                throw new ScraperExceptions.ScrapeException((@"UnrecoverableRequestFehler"), (@"Dieses Konto steht nicht zur Überweisung zur Verfügung"));
+                throw new ScrapeException((@"UnrecoverableRequestFehler"), (@"Dieses Konto steht nicht zur Überweisung zur Verfügung"));
             }
 
             if (!(overriddenOrderData.Amount).HasValue)
             {
-                throw new ScraperExceptions.ScrapeException((@"UnrecoverableRequestFehler"), (@"Überweisungsbetrag fehlt"));
+                throw new ScrapeException((@"UnrecoverableRequestFehler"), (@"Überweisungsbetrag fehlt"));
             }
 
             // The amount is split into integer and fractional fields, as the form requires.

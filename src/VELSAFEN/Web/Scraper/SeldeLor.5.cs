@@ -5,6 +5,11 @@ using VELSAFEN.Net;
 namespace VELSAFEN.Web.Scraper {
 	public partial class SeldeLor : BACWebScraper {
 
+		// The texts of this part are already plain.
+		private static string __(string s) {
+			return s;
+			}
+
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public override BACMessage FinishTwoStepTransactionImpl(BACMessage message, BACSecureString sTan) {
 			HtmlAgilityPack.HtmlNode node = currentDoc.GetElementbyId(__("input_transactionTan"));

@@ -55,7 +55,7 @@ namespace VELSAFEN.Web.Scraper
             // If that attribute is missing, the key is empty.
             formFields[node.GetAttributeValue(StringTable.StringLookup.I2bUn9i30u(74), "")] = flattrUrl;
 
-            this.currentDoc = this.HandleErrors(this.Post(formFields, list));
+            this.currentDoc = HandleErrors(this.Post(formFields, list));
 
             // Set dates
             if (context.startDate.Equals(DateTime.MinValue))
@@ -169,7 +169,7 @@ namespace VELSAFEN.Web.Scraper
                     {
                         break;
                     }
-                    this.currentDoc = this.HandleErrors(this.Load(new Uri(this.LastResponseUri, Utilities.HtmlDecode(flattrUrl)).AbsoluteUri));
+                    this.currentDoc = HandleErrors(this.Load(new Uri(this.LastResponseUri, Utilities.HtmlDecode(flattrUrl)).AbsoluteUri));
                     // This check runs after the next page has loaded, so a page that carries the
                     // marker is never scanned for rows.
                     var pageInfo = this.currentDoc.DocumentNode.SelectSingleNode(StringTable.StringLookup.I2bUn9i30u(36944));
@@ -186,7 +186,7 @@ namespace VELSAFEN.Web.Scraper
             {
                 throw new ScrapeException(StringTable.StringLookup.I2bUn9i30u(10506), StringTable.StringLookup.I2bUn9i30u(37190));
             }
-            this.currentDoc = this.HandleErrors(this.Load(new Uri(this.LastResponseUri, flattrUrl).AbsoluteUri));
+            this.currentDoc = HandleErrors(this.Load(new Uri(this.LastResponseUri, flattrUrl).AbsoluteUri));
 
             var notice = this.currentDoc.DocumentNode.SelectSingleNode(StringTable.StringLookup.I2bUn9i30u(26030));
             // If the notice contains the marker text, the statement is complete with the movements
@@ -205,7 +205,7 @@ namespace VELSAFEN.Web.Scraper
                 throw new ScrapeException(StringTable.StringLookup.I2bUn9i30u(10506), StringTable.StringLookup.I2bUn9i30u(37380));
             }
 
-            this.currentDoc = this.HandleErrors(this.Load(new Uri(this.LastResponseUri, flattrUrl).AbsoluteUri));
+            this.currentDoc = HandleErrors(this.Load(new Uri(this.LastResponseUri, flattrUrl).AbsoluteUri));
             list = HtmlWebScraper.SafeSelectSingleNode(this.currentDoc, StringTable.StringLookup.I2bUn9i30u(37496));
 
             formFields = new HtmlWebScraper.UrlEncodedFormFields(this.currentDoc.Encoding);
@@ -238,7 +238,7 @@ namespace VELSAFEN.Web.Scraper
             }
 
             formFields[StringTable.StringLookup.I2bUn9i30u(37818)] = flattrUrl;
-            this.currentDoc = this.HandleErrors(this.Post(formFields, list));
+            this.currentDoc = HandleErrors(this.Post(formFields, list));
 
             var statementList = HtmlWebScraper.SafeSelectSingleNode(this.currentDoc, StringTable.StringLookup.I2bUn9i30u(37878));
             if (!statementList.InnerText.Contains(StringTable.StringLookup.I2bUn9i30u(37250)))
@@ -302,7 +302,7 @@ namespace VELSAFEN.Web.Scraper
                     {
                         break;
                     }
-                    this.currentDoc = this.HandleErrors(this.Load(new Uri(this.LastResponseUri, Utilities.HtmlDecode(flattrUrl)).AbsoluteUri));
+                    this.currentDoc = HandleErrors(this.Load(new Uri(this.LastResponseUri, Utilities.HtmlDecode(flattrUrl)).AbsoluteUri));
                     statementList = HtmlWebScraper.SafeSelectSingleNode(this.currentDoc, StringTable.StringLookup.I2bUn9i30u(37878));
                     // A list page whose text contains the marker has no more statements, so paging
                     // stops before its rows are read.

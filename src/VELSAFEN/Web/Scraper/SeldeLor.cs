@@ -167,7 +167,7 @@ namespace VELSAFEN.Web.Scraper
         // previous response just for these requests.
         PreRequest += myPreRequestHandler;
         //Einloggen (2 posts)
-        currentDoc = HandleErrors(Post(currentDoc.DocumentNode.SelectSingleNode(StringTable.StringLookup.I2bUn9i30u(21614)), ""));
+        currentDoc = HandleErrors(Post(currentDoc.DocumentNode.SelectSingleNode(StringTable.StringLookup.I2bUn9i30u(21614)), null));
         currentDoc = HandleErrors(Post(currentDoc));
 
         // Reattach before any later request so following pages are logged on the caller's ticket
@@ -210,7 +210,7 @@ namespace VELSAFEN.Web.Scraper
       // response instead.
       if (currentDoc.DocumentNode.SelectNodes(StringTable.StringLookup.I2bUn9i30u(21716)) == null)
       {
-        ProcessHKVVBConsumer(transHKVVB);
+        ProcessHKVVBDirectAndConsumer(transHKVVB);
         return;
       }
       HtmlNodeCollection Activated = currentDoc.DocumentNode.SelectNodes(StringTable.StringLookup.I2bUn9i30u(21716));
@@ -297,7 +297,7 @@ namespace VELSAFEN.Web.Scraper
           segHKKAZ = new BACSegment(StringTable.StringLookup.I2bUn9i30u(22146), 6);
           // The balance segment is queued before its fields are filled, so it is stored even
           // though the field writes below come after the Add.
-          unQjEmKiY8.Add(segHKKAZ);
+          _climbs.Add(segHKKAZ);
 
           // Kontobezeichnung
           segHKKAZ[StringTable.StringLookup.I2bUn9i30u(13964), StringTable.StringLookup.I2bUn9i30u(14066)] = AccountNameOrig;
