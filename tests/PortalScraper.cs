@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using HtmlAgilityPack;
 using Portal;
 using Xunit;
 using VELSAFEN.Net;
@@ -30,6 +31,14 @@ namespace Tests
 		protected override void Login(BACMessage message)
 		{
 			currentDoc = Load(Portal.Url + startPage);
+		}
+
+		/// <summary>The checks Login runs on the page it reaches: the PIN-change and TAN-list dialogs, then the error pages.</summary>
+		public static HtmlDocument CheckPage(HtmlDocument page)
+		{
+			CheckPinChangeDialog(page);
+			CheckTanListActivationDialog(page);
+			return HandleErrors(page);
 		}
 
 		/// <summary>Runs one transaction with the order code through the host's dispatch.</summary>
