@@ -89,7 +89,7 @@ namespace VELSAFEN.Web.Scraper
 			if(String.IsNullOrEmpty(hiddenRecipientName))
 			{
 				// the logic of this portal doesn't allow to post the mask if some affected preliminary fields are empty
-				currentDoc.SafeGetElementById("B_BANCO_DESTINO_MOSTRADO").InnerHtml = order.RecipientName;
+				currentDoc.SafeGetElementById("B_BANCO_DESTINO_MOSTRADO").SetAttributeValue("value", order.RecipientName);
 			}
 			else if(hiddenRecipientName != order.RecipientName)
 			{
