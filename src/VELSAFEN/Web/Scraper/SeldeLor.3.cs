@@ -268,12 +268,11 @@ namespace VELSAFEN.Web.Scraper
 				{
 					BACSwiftStatementLine swiftStatementLine = new BACSwiftStatementLine(swiftStatement);
 
-					// These XPaths start with "//", so they search the whole document, not just
-					// transactionNode. Every row therefore reads the first match on the page.
-					string entryDate = transactionNode.SafeSelectSingleNode("//table/tr/td[@class='tbAquaDarkMedium']").InnerText.Trim();
-					string businessTransactionText = Utilities.HtmlDecode(transactionNode.SafeSelectSingleNode("//table/tr/td[@class='outputAquaDark']").InnerText.Trim());
-					string purpose = transactionNode.SafeSelectSingleNode("//table/tr/td[@class='tbAquaLarge' and @valign='top']").InnerText.Trim();
-					string entryAmount = transactionNode.SafeSelectSingleNode("//table/tr/td[@class='tbAquaDarkMedium']/p[@class='input']").InnerText.Trim();
+					// The cells are read from the booking's own inner table.
+					string entryDate = transactionNode.SafeSelectSingleNode(".//table/tr/td[@class='tbAquaDarkMedium']").InnerText.Trim();
+					string businessTransactionText = Utilities.HtmlDecode(transactionNode.SafeSelectSingleNode(".//table/tr/td[@class='outputAquaDark']").InnerText.Trim());
+					string purpose = transactionNode.SafeSelectSingleNode(".//table/tr/td[@class='tbAquaLarge' and @valign='top']").InnerText.Trim();
+					string entryAmount = transactionNode.SafeSelectSingleNode(".//table/tr/td[@class='tbAquaDarkMedium']/p[@class='input']").InnerText.Trim();
 
 					swiftStatementLine.EntryDate = Utilities.ParseDate(entryDate).Value;
 					swiftStatementLine.ValidityDate = Utilities.ParseDate(entryDate).Value;
