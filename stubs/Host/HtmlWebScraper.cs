@@ -305,7 +305,8 @@ namespace HtmlAgilityPackExtensions
 				log.Append((int)response.StatusCode + " " + contentType + "\r\n");
 			}
 			Encoding responseEncoding = string.IsNullOrEmpty(charset) ? Encoding.UTF8 : Encoding.GetEncoding(charset);
-			StringBuilder text = new StringBuilder(responseEncoding.GetString(content));
+			string page = responseEncoding.GetString(content);
+			StringBuilder text = new StringBuilder(page);
 			if (PostResponse != null)
 			{
 				PostResponse(bacRequest, new BACHttpWebResponse(contentType, content), text);
@@ -315,7 +316,7 @@ namespace HtmlAgilityPackExtensions
 				CryptoTrace.Write(Ticket, log.Append(text));
 			}
 			HtmlDocument document = new HtmlDocument();
-			document.LoadHtml(responseEncoding.GetString(content));
+			document.LoadHtml(page);
 			return document;
 		}
 	}

@@ -256,7 +256,7 @@ namespace VELSAFEN.Web.Scraper.PDF
 			return encoding.GetString(bytes.ToArray());
 		}
 
-		// Reads <...>; white space inside is ignored and a missing last digit counts as 0.
+		// Reads <...>; white space inside is ignored and the digits go to HexConverter.HexToBytes.
 		private static string ReadHex(byte[] data, ref int pos, Encoding encoding)
 		{
 			int end = Array.IndexOf(data, (byte)'>', pos);
