@@ -58,7 +58,7 @@ namespace Tests
 				Tuple.Create("<span id='login_err'>gesperrt</span><div id='loginAccessCodePinError'/>", "KUNDENPROZESS_FEHLERHAFT", "Error during login: gesperrt"),
 				Tuple.Create("<div id='loginAccessCodePinError'/><div class='box st_error quotfull'/>", "COMMON_ERROR", "PIN wrong or blocked"),
 				Tuple.Create("<div id='accessCodeOrRedirectInformation' class='dialogCommon g-boxShadow myst_dialog_scraper'/>", "COMMON_ERROR", "PIN wrong or blocked"),
-				Tuple.Create("<div><div class='box st_error quotfull'/></div><p class='desc'>Code 17 &amp; mehr</p>", "COMMON_ERROR", "Fehler beim Kundenlogin: Code 17 & mehr"),
+				Tuple.Create("<p class='desc'>Wartung</p><div><div class='box st_error quotfull'/><p class='desc'>Code 17 &amp; mehr</p></div>", "COMMON_ERROR", "Fehler beim Kundenlogin: Code 17 & mehr"),
 				Tuple.Create("<input id='submitCodeUserId' class='validationErrorInput'>", "KUNDENPROZESS_FEHLERHAFT", "AnmeldeName oder Passwort falsch"),
 				Tuple.Create("<div id='personalMessage'>Message Sperre</div>", "FALSCH_KENNUNG", "Sperre"),
 				Tuple.Create("<div id='personalMessage'>Dienst<ul><li>momentan nicht verfügbar</li></ul></div>", "KURZFRISTIG_GESPERRT", "Dienstmomentan nicht verfügbar\nmomentan nicht verfügbar"),

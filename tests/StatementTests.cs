@@ -94,7 +94,7 @@ namespace Tests
 
 			BACSwiftStatement s = (BACSwiftStatement)Assert.Single(t.ResponseSegments)["KTV", 1];
 			// The first row's balance replaces the kontostand cell's; lines keep page order. The
-			// rows come from the page's first tbody ("//tbody"), here the result table's.
+			// rows come from the result table's own tbody, not the pending table's before it.
 			Assert.Equal(new object[] { 5012.50m, "EUR", 5200m }, new object[] { s.ClosingBalanceAmount, s.ClosingBalanceCurrencyCode, s.OpeningBalanceAmount });
 			Assert.Equal(new object[] { new DateTime(2024, 3, 15), new DateTime(2024, 3, 10) }, Column(s, l => l.EntryDate));
 			Assert.Equal(Column(s, l => l.EntryDate), Column(s, l => l.ValidityDate));
@@ -109,6 +109,23 @@ namespace Tests
 			Assert.Equal(new[] { "/statement/konto-zeitraum.html", "/statement/konto-umsaetze.html" }, posts.Select(r => r.Path));
 			Assert.Equal("ALL", posts[0].Fields["ansicht"]);
 			Assert.Equal(new[] { "01.03.2024", "01.03.2024" }, new[] { posts[1].Fields["abfrage_zeitraumvon"], posts[1].Fields["abfrage_zeitraumvoneingeben"] });
+
+			// A booking whose amount does not parse is named by its number; header rows do not count.
+			InvalidOperationException e = Assert.Throws<InvalidOperationException>(() => Run(new PortalScraper("statement/offen.html"), new DateTime(2024, 3, 1)));
+			Assert.Equal("Fehler beim Parsen der Transaktion 2", e.Message);
+		}
+
+		[Fact]
+		public void IbanAccountIsSwitchedToThenItsTableIsRead()
+		{
+			PortalScraper scraper = new PortalScraper("statement/iban-start.html");
+			BACTransaction t = Run(scraper, new DateTime(2024, 3, 1), account: "DE02120300000000202051");
+
+			BACSwiftStatement s = (BACSwiftStatement)Assert.Single(t.ResponseSegments)["KTV", 1];
+			Assert.Equal(new object[] { "12030000/DE02120300000000202051", 2 }, new object[] { s.AccountIdentificationCode, s.StatementLines.Count });
+			// The account row's link, the switch link, then the page the switch leaves has no print view.
+			Assert.Equal(new[] { "GET /statement/iban-start.html", "GET /statement/iban-konto.html", "GET /statement/iban-switch.html", "POST /statement/konto-zeitraum.html", "POST /statement/konto-umsaetze.html" },
+				scraper.Portal.Requests.Select(r => r.Method + " " + r.Path));
 		}
 
 		[Fact]

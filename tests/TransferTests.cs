@@ -76,6 +76,7 @@ namespace Tests
 			PortalRequest tan = Post(scraper, "done.html");
 			Assert.Equal(new[] { "123456", "2" }, new[] { tan.Fields["TAN"], tan.Fields["step"] });
 
+			// The text is the panel's own desc, not the notice before the panel.
 			Assert.Equal(new object[] { "DKKKS", "INTERNAL_ERROR", "Auftrag \u00fcbermittelt: 4711" }, new[] { t.Acknowledgement["Code", 1], t.Acknowledgement["HIRMS", 0], t.Acknowledgement["Text", 0] });
 			Assert.Equal(new object[] { "INTERNAL_ERROR", "DIALOG_ABORTED" }, new[] { t.Message.Acknowledgement["HIRMS", 0], t.Message.Acknowledgement["Text", 0] });
 			Assert.Empty(t.ResponseSegments);

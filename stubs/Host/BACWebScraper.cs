@@ -141,10 +141,5 @@ namespace VELSAFEN.Net
 		{
 			segment["AccountOwner", 1] = owner;
 		}
-
-		protected void ThrowScraperException(string message)
-		{
-			throw new ScrapeException(ScrapeException.TargetMessageLevel.Internal, message);
-		}
 	}
 }

@@ -30,13 +30,10 @@ namespace VELSAFEN.Web.Scraper
                 var defaultAccountResult = this.currentDoc.SafeSelectSingleNode("//a[@id='fLinkAccountSwitch']/@href");
                 try
                 {
-                    this.PostResponse += postResponse; Load(defaultAccountResult);
+                    this.PostResponse += postResponse; this.currentDoc = Load(defaultAccountResult);
                 } finally {
                     this.PostResponse -= postResponse;
                 }
-                // This line is reached after every switch, so the method always throws whenever
-                // the IBAN branch is taken.
-                ThrowScraperException("Das Bankkonto konnte nicht mehr gefunden werden");
             }
 
             #region 1. Try HTML table
@@ -353,9 +350,7 @@ namespace VELSAFEN.Web.Scraper
             ////  ending [all tr] with an <tr><td colspan="4">&nbsp;</td></tr>
             var table = currentDoc.SafeGetElementById("tagesgeldkonto_ergebnistabelle");
             HtmlNodeCollection lines;
-            // The path "//tbody" starts at the document root, not at the table. It therefore
-            // returns the first tbody anywhere on the page, which may belong to another table.
-            var body = table.SelectSingleNode("//tbody");
+            var body = table.SelectSingleNode("tbody");
             if (body != null)
             {
                 lines = body.SelectNodes("tr");
@@ -379,6 +374,7 @@ namespace VELSAFEN.Web.Scraper
                 {
                     continue;
                 }
+                lineNumber++;
                 var myStatementLine = new BACSwiftStatementLine(myStatement);
                 // Entry date and validity date both come from column 0. The table has a single
                 // date column, so both values are always equal.
@@ -408,7 +404,6 @@ namespace VELSAFEN.Web.Scraper
                 var amount = Utilities.ParseDecimal(lineColumns[3].InnerText, ref currency);
                 if (!amount.HasValue)
                 {
-                    // lineNumber is never incremented, so this message always reports 0.
                     throw new InvalidOperationException("Fehler beim Parsen der Transaktion " + lineNumber);
                 }
                 myStatementLine.Amount = amount.Value;

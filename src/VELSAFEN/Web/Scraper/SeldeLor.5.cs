@@ -37,10 +37,7 @@ namespace VELSAFEN.Web.Scraper {
 					throw new ScrapeException(__("KUNDENPROZESS_FEHLERHAFT"), errors);
 					}
 
-				// The XPath starts with "//", so it searches the whole document, not only below
-				// errorsPanel; the first "desc" div anywhere on the page is taken as the
-				// confirmation code.
-				HtmlAgilityPack.HtmlNode panelConfirmationInfo = errorsPanel.SelectSingleNode(__("//div[@class='desc']"));
+				HtmlAgilityPack.HtmlNode panelConfirmationInfo = errorsPanel.SelectSingleNode(__(".//div[@class='desc']"));
 				string confirmationInfo = __("UNBEKANNT");
 				if (panelConfirmationInfo != null) {
 					confirmationInfo = Utilities.HtmlDecode(panelConfirmationInfo.InnerText.Trim());
@@ -165,8 +162,7 @@ namespace VELSAFEN.Web.Scraper {
 			HtmlAgilityPack.HtmlNode nd1; 
 			if (errorNode != null) {
 				string msg = __("Unbekannter Fehler");
-				// The "//" prefix searches the whole document, not only the parent node.
-				HtmlAgilityPack.HtmlNode info = errorNode.ParentNode.SelectSingleNode(__("//*[@class='desc']"));
+				HtmlAgilityPack.HtmlNode info = errorNode.ParentNode.SelectSingleNode(__(".//*[@class='desc']"));
 				if (info != null)
 					msg = Utilities.HtmlDecode(info.InnerText.Trim());
 				throw new ScrapeException(__("COMMON_ERROR"), __("Fehler beim Kundenlogin: ") + msg, __("Falls es sich um einen unbekannten Returncode handelt, kontaktieren Sie den Autor."));
