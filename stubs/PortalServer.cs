@@ -21,17 +21,16 @@ namespace Portal
 		public NameValueCollection Fields;
 	}
 
-	public class PortalServer : IDisposable
+	public class PortalServer
 	{
 		public readonly string Url;
 		public readonly List<PortalRequest> Requests = new List<PortalRequest>();
-		private readonly string root;
+		private readonly string root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "portal");
 		private readonly HttpListener listener = new HttpListener();
 
-		/// <summary>Serves the folder, by default the portal pages beside this assembly.</summary>
-		public PortalServer(string root = null)
+		/// <summary>Serves the portal pages beside this assembly.</summary>
+		public PortalServer()
 		{
-			this.root = root ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "portal");
 			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
 			Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
@@ -45,20 +44,7 @@ namespace Portal
 		{
 			while (listener.IsListening)
 			{
-				HttpListenerContext context;
-				try
-				{
-					context = listener.GetContext();
-				}
-				catch (HttpListenerException)
-				{
-					return;
-				}
-				catch (ObjectDisposedException)
-				{
-					return;
-				}
-				Serve(context);
+				Serve(listener.GetContext());
 			}
 		}
 
@@ -86,11 +72,6 @@ namespace Portal
 				context.Response.StatusCode = 404;
 			}
 			context.Response.Close();
-		}
-
-		public void Dispose()
-		{
-			listener.Close();
 		}
 	}
 }
