@@ -17,7 +17,7 @@ namespace VELSAFEN.Web.Scraper
 
             // Find linked account and click on it
             var documentNode = this.currentDoc.DocumentNode.SelectSingleNode(StringTable.StringLookup.I2bUn9i30u(35574));
-            var continueUrl = documentNode.GetAttributeValue(StringTable.StringLookup.I2bUn9i30u(10208), null);
+            var continueUrl = documentNode == null ? null : documentNode.GetAttributeValue(StringTable.StringLookup.I2bUn9i30u(10208), null);
             if (string.IsNullOrEmpty(continueUrl))
             {
                 throw new ScrapeException(StringTable.StringLookup.I2bUn9i30u(10506), StringTable.StringLookup.I2bUn9i30u(35692));

@@ -59,9 +59,11 @@ namespace VELSAFEN.Web.Scraper {
             if (!string.IsNullOrEmpty(fields[5]) && int.TryParse(fields[5].Substring(0, 2), out day) && int.TryParse(fields[5].Substring(2, 2), out month)) {
                 valueDate = new DateTime(referenceDate.Value.Year, month, day);
             }
+            // As with the booking date, a value date later than the reference date belongs to the
+            // previous year; a value date after the booking date keeps its year.
             if (!valueDate.HasValue) {
                 valueDate = bookingDate;
-            } else if (DateTime.Compare(valueDate.Value, bookingDate.Value) > 0) {
+            } else if (DateTime.Compare(valueDate.Value, referenceDate.Value) > 0) {
                 valueDate = valueDate.Value.AddYears(-1);
             }
 

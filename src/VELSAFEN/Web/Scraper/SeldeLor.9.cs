@@ -79,7 +79,9 @@ namespace VELSAFEN.Web.Scraper
                                             && !AddStatementSegment(CurrentState.executingAccount, CurrentState.segment, ref CurrentState.mvmntIndex, pdfTitleDate, CurrentState.startDate, columns))
                                         {
                                             // A rejected booking stops reading the rest of this
-                                            // page, but later pages are still read.
+                                            // page, but later pages are still read; its columns
+                                            // are cleared so they do not reach the next page.
+                                            Array.Clear(columns, 0, columns.Length);
                                             break;
                                         }
                                         // Columns are cleared on every line break, so a partial
