@@ -23,7 +23,7 @@ namespace Tests
 
 			Assert.Equal(new object[] { 1234.56m, 100m, 0m }, scraper.Climbs.Select(c => c["Balance", "Amount"]));
 			Assert.Equal(new object[] { "D", "C", "C" }, scraper.Climbs.Select(c => c["Balance", "Sign"]));
-			Assert.Equal(new object[] { "3010", "9110" }, new[] { t.Acknowledgement["HIRMS", 0], t.Acknowledgement["HIRMS", 1] });
+			Assert.Equal(new object[] { "3010", null }, new[] { t.Acknowledgement["HIRMS", 0], t.Acknowledgement["HIRMS", 1] });
 		}
 
 		[Fact]

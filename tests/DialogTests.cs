@@ -62,7 +62,7 @@ namespace Tests
 				Tuple.Create("<input id='submitCodeUserId' class='validationErrorInput'>", "KUNDENPROZESS_FEHLERHAFT", "AnmeldeName oder Passwort falsch"),
 				Tuple.Create("<div id='personalMessage'>Message Sperre</div>", "FALSCH_KENNUNG", "Sperre"),
 				Tuple.Create("<div id='personalMessage'>Dienst<ul><li>momentan nicht verfügbar</li></ul></div>", "KURZFRISTIG_GESPERRT", "Dienstmomentan nicht verfügbar\nmomentan nicht verfügbar"),
-				Tuple.Create("<div id='personalMessage'>Unbekannt</div>", "COMMON_ERROR", "Unbekannt"),
+				Tuple.Create("<ul><li>Sperre aufheben</li></ul><div id='personalMessage'>Unbekannt</div>", "COMMON_ERROR", "Unbekannt"),
 				Tuple.Create("<div id='personalMessage'>TAN angefordert</div><b class='errorText'>Es dergibt sich ein Konflikt!</b>", "COMMON_ERROR", "PIN wrong or 24 hours timeout concluded. Please change your PIN with internet browser before using the scraper."),
 				Tuple.Create("<div id='scratchPinForm_dialogChangePin'/><span id='login_err'/>", "KUNDENPROZESS_FEHLERHAFT", "PIN has expired and must be changed, use VELSAFEN.exe UnblockPin option for this"),
 				Tuple.Create("<div id='scratchActivationCodeForm_dialogActivateScratchList'/><span id='login_err'/>", "KUNDENPROZESS_FEHLERHAFT", "Password list cannot be activated"),

@@ -82,8 +82,10 @@ namespace Tests
 			Assert.Equal(new[] { "12", "50", "Max", "Rechnung 4711" }, new[] { order.AmountIntegralPart, order.AmountFractionalPart, order.RecipientName, order.Purpose });
 			Assert.False(order.IsSepaTransaction);
 
+			// A missing amount stays null for the callers' own check.
 			segment["BTG", "Wert"] = null;
-			Assert.Throws<InvalidOperationException>(() => new Order(new BACTransaction(new BACMessage(), segment)));
+			order = new Order(new BACTransaction(new BACMessage(), segment));
+			Assert.Equal(new object[] { null, null, null }, new object[] { order.Amount, order.AmountIntegralPart, order.AmountFractionalPart });
 		}
 	}
 }

@@ -45,7 +45,7 @@ namespace Tests
 			return scraper;
 		}
 
-		private static BACSepaMessage Sepa(string recipient, decimal amount = 250.5m)
+		private static BACSepaMessage Sepa(string recipient, decimal? amount = 250.5m)
 		{
 			BACSepaMessage sepa = new BACSepaMessage { ExecutionDate = new DateTime(2024, 3, 5) };
 			sepa.Orders.Add(new BACSepaOrder { Amount = amount, Purpose = "Miete M\u00e4rz", ToAccount = new BACAccount { NameEins = recipient, IBAN = "DE89370400440532013000", BIC = "COBADEFFXXX" } });
@@ -71,6 +71,8 @@ namespace Tests
 			Assert.Equal(new[] { "002", "DE89370400440532013000", "250", "50", "Miete M\u00e4rz", "ITAN", "Enviar" },
 				new[] { "F_PAIS_DESTINO", "B_CTA_MOSTRADO_DESTINO", "F_PTE_IMP_ENT", "F_PTE_IMP_DEC", "F_PTE_TITULO", "SEC_MECHANI", "B_ENVIAR" }.Select(f => form.Fields[f]));
 			Assert.Equal("Max Mustermann", form.Fields["B_BANCO_DESTINO_MOSTRADO"]);
+			// a single execution on the message's date
+			Assert.Equal(new[] { "1", "5", "3", "2024" }, new[] { "F_UNA_VEZ", "F_dia", "F_mes", "F_ano" }.Select(f => form.Fields[f]));
 
 			Assert.Equal(new[] { "12" }, provider.Challenges);
 			PortalRequest tan = Post(scraper, "done.html");
@@ -78,7 +80,7 @@ namespace Tests
 
 			// The text is the panel's own desc, not the notice before the panel.
 			Assert.Equal(new object[] { "DKKKS", "INTERNAL_ERROR", "Auftrag \u00fcbermittelt: 4711" }, new[] { t.Acknowledgement["Code", 1], t.Acknowledgement["HIRMS", 0], t.Acknowledgement["Text", 0] });
-			Assert.Equal(new object[] { "INTERNAL_ERROR", "DIALOG_ABORTED" }, new[] { t.Message.Acknowledgement["HIRMS", 0], t.Message.Acknowledgement["Text", 0] });
+			Assert.Equal(new object[] { "INTERNAL_ERROR", "EXECUTED" }, new[] { t.Message.Acknowledgement["HIRMS", 0], t.Message.Acknowledgement["Text", 0] });
 			Assert.Empty(t.ResponseSegments);
 		}
 
@@ -89,6 +91,8 @@ namespace Tests
 			BACTransaction t = scraper.Run("HKCCS", Giro, Sepa("Erika Mustermann"));
 			Assert.Equal(AbstractBankScraper.ERROR_IMPLEMENTATION_BREAK, t.Acknowledgement["HIRMS", 0]);
 			Assert.DoesNotContain(scraper.Portal.Requests, r => r.Path == "/transfer/rejected-tan.html");
+			t = Scraper("prefilled.html").Run("HKCCS", Giro, Sepa("Max Mustermann", null));
+			Assert.Equal(new object[] { AbstractBankScraper.ERROR_IMPLEMENTATION_BREAK, "INSTANT_PAYMENT_REQUIRES_CENTS_SPECIFIED_BUT_NOT_AVAILABLE" }, new[] { t.Acknowledgement["HIRMS", 0], t.Acknowledgement["Text", 0] });
 
 			scraper = Scraper("start.html");
 			scraper.contact["selectedRegionLanguage"] = "WECHSELN";
@@ -102,21 +106,28 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ScheduledTransferInFsContextReturnsTheChallengeAsHitan()
+		public void ScheduledTransferInFsContextReturnsTheChallengeAsHitanThenTheTanListCompletesIt()
 		{
 			PortalScraper scraper = Scraper("scheduled.html");
 			scraper.contact["BID.context"] = "FS";
 			BACTransaction t = scraper.Run("HKCSE", Giro, Sepa("Max Mustermann", 99.05m));
 
+			// the preselected account differs: the option is selected in the form that is posted
 			Assert.Equal(2, scraper.Portal.Requests.Count(r => r.Method == "GET" && r.Path == "/transfer/scheduled-form.html"));
+			Assert.Equal("2", Post(scraper, "scheduled-daten.html").Fields["konto"]);
 			PortalRequest form = Post(scraper, "scheduled-tan.html");
-			Assert.Equal(new[] { "2", "DE89370400440532013000", "COBADEFFXXX", "99", "05", "Miete M\u00e4rz", "Weiter" },
-				new[] { "konto", "iban", "bic", "euro", "cent", "zweck", "weiter" }.Select(f => form.Fields[f]));
+			Assert.Equal(new[] { "DE89370400440532013000", "COBADEFFXXX", "99", "05", "Miete M\u00e4rz", "Weiter" },
+				new[] { "iban", "bic", "euro", "cent", "zweck", "weiter" }.Select(f => form.Fields[f]));
 
 			BACSegment hitan = Assert.Single(t.ResponseSegments);
 			Assert.Equal(new object[] { "HITAN", 4, "0482", "34" }, new[] { hitan.Code, hitan["Ta2", 1], hitan["AZTAN", 1], hitan["HTTAN", 1] });
 			Assert.Equal(new object[] { "20", "3090" }, new[] { t.Acknowledgement["Code", 1], t.Acknowledgement["HIRMS", 0] });
 			Assert.Empty(provider.Challenges);
+
+			// the host's later step brings the TAN, which goes into the TAN-list dialog's field
+			scraper.FinishTwoStepTransaction(t.Message, new BACSecureString("654321"));
+			Assert.Equal("654321", Post(scraper, "scheduled-done.html").Fields["TAN"]);
+			Assert.Equal(new object[] { "DKKKS", "INTERNAL_ERROR", "UNBEKANNT" }, new[] { t.Acknowledgement["Code", 1], t.Acknowledgement["HIRMS", 0], t.Acknowledgement["Text", 0] });
 		}
 
 		[Fact]

@@ -68,8 +68,12 @@ namespace VELSAFEN.Web.Scraper
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void setAmountCents()
         {
-            // Requires Amount to be set first: both constructors assign it before calling here,
-            // and a null Amount makes .Value throw InvalidOperationException.
+            // Requires Amount to be set first: both constructors assign it before calling here.
+            // A null Amount leaves both parts null; the callers check Amount before they use them.
+            if (!this.Amount.HasValue)
+            {
+                return;
+            }
             this.AmountIntegralPart = Utilities.IntegralPart(this.Amount.Value);
             this.AmountFractionalPart = Utilities.FractionalPart(this.Amount.Value, 2);
         }

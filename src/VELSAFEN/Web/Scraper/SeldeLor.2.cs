@@ -158,14 +158,14 @@ namespace VELSAFEN.Web.Scraper
                 }
             }
 
-            // The acknowledgement starts with both 3010 (done) and 9110 (failed). Index 0 is then
-            // overwritten with 9110 below whenever the last page is a payment-type page.
-            transHKVVB.Acknowledgement = BACWebScraper.Acknowledgement((@"20"), new String[,] { { ((@"3010")), ((@"Auftrag ausgeführt")) }, { ((@"9110")), ((@"Gewünschte Aktion nicht erfolgreich beendet")) } });
+            // The acknowledgement starts with 3010 (done). It is replaced by 9110 (failed) below
+            // whenever the last page is a payment-type page.
+            transHKVVB.Acknowledgement = BACWebScraper.Acknowledgement((@"20"), new String[,] { { ((@"3010")), ((@"Auftrag ausgeführt")) } });
             // Reaching this point while on a payment-type page (after the detail load above) is
             // reported as a failure, and the follow-up pages are not visited.
             if (LastResponseUri.AbsoluteUri.Contains((@"BV_ZVPageType")))
             {
-                transHKVVB.Acknowledgement[((@"HIRMS")), ((@"0"))] = (object)((@"9110"));
+                transHKVVB.Acknowledgement = BACWebScraper.Acknowledgement((@"20"), ((@"9110")), ((@"Gewünschte Aktion nicht erfolgreich beendet")));
                 return;
             }
 
@@ -256,11 +256,11 @@ namespace VELSAFEN.Web.Scraper
 
             currentDoc = Load(challengeLink);
             HtmlNode kontoListElementId = currentDoc.SafeGetElementById((@"listepullKontoInterneKonto"));
-            // The form link is loaded a second time. The element found on the first load is what
-            // feeds the select box, while the form that gets posted comes from this later load.
+            // The form link is loaded a second time. The select box and the form that gets posted
+            // both come from this later load.
             currentDoc = Load(challengeLink);
 
-            HtmlSelectBox kontoListElement = new HtmlSelectBox(kontoListElementId);
+            HtmlSelectBox kontoListElement = new HtmlSelectBox(currentDoc.SafeGetElementById((@"listepullKontoInterneKonto")));
             string selectedIban = ReadOptionText(kontoListElement.GetSelectedOption());
 
             // Hier den Account auswählen

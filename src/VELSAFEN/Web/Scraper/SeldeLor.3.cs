@@ -70,11 +70,10 @@ namespace VELSAFEN.Web.Scraper
 				throw new ScrapeException(AbstractBankScraper.ERROR_IMPLEMENTATION_BREAK, "ORDER_CONTAINING_INVALID_ACCOUNT");
 			}
 
-			// A null execution date is passed here, so the date block below runs only if Order
-			// supplies its own date.
+			// The message's execution date is passed on, so the date block below fills it in.
 			Order order = new Order(
 				sepaMessage.Orders[0],
-				null
+				sepaMessage.ExecutionDate
 			);
 
 			HtmlSelectBox countryCodeSelectBox = new HtmlSelectBox(currentDoc.SafeGetElementById("F_PAIS_DESTINO"));

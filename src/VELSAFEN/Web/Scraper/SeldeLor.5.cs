@@ -67,7 +67,7 @@ namespace VELSAFEN.Web.Scraper {
 				else {
 					// SafeSelectSingleNode is used here because neither dialog was found; this is
 					// the last layout tried.
-					node = HtmlAgilityPackExtensions.HtmlWebScraper.SafeSelectSingleNode(currentDoc, __("//div[@id='dialogTwoStepTanList']//input[class='waiting']"));
+					node = HtmlAgilityPackExtensions.HtmlWebScraper.SafeSelectSingleNode(currentDoc, __("//div[@id='dialogTwoStepTanList']//input[@class='waiting']"));
 					node.SetAttributeValue("value", sTan.GetPlainString());
 					HtmlAgilityPackExtensions.HtmlWebScraper.MarkTanInputField(node);
 					}
@@ -93,15 +93,15 @@ namespace VELSAFEN.Web.Scraper {
 					trans.Acknowledgement = Acknowledgement(__("DKKKS"), __("INTERNAL_ERROR"), __("UNBEKANNT"));
 				}
 
-			// The message acknowledgement is derived from the overall status code: below 3000,
-			// below 9000, and 9000 or above map to three different texts.
+			// The message acknowledgement is derived from the overall status code: below 3000 is
+			// executed, below 9000 a warning, and 9000 or above an aborted dialog.
 			BACEvaluateResult res = message.Evaluate();
 			if (res.GetStatusCode() < 3000)
-				message.Acknowledgement = Acknowledgement(__("COMMON"), __("INTERNAL_ERROR"), __("DIALOG_ABORTED"));
+				message.Acknowledgement = Acknowledgement(__("COMMON"), __("INTERNAL_ERROR"), __("EXECUTED"));
 			else if (res.GetStatusCode() < 9000)
 				message.Acknowledgement = Acknowledgement(__("COMMON"), __("ORDER_EXECUTION_WARNING"), __("TAN_OR_ASYNCHRONOUS_PROCESS_INVOLVED"));
 			else
-				message.Acknowledgement = Acknowledgement(__("COMMON"), __("COMMON_ERROR"), __("EXECUTED"));
+				message.Acknowledgement = Acknowledgement(__("COMMON"), __("COMMON_ERROR"), __("DIALOG_ABORTED"));
 
 			return message;
 			}
@@ -123,13 +123,13 @@ namespace VELSAFEN.Web.Scraper {
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private void VerifyAccountNumber(String fieldName, String accountNumber, String errorMessage) {
 			// error check
-			if (!BACAccount.AreEqualAccountNumbers(HtmlAgilityPackExtensions.HtmlWebScraper.SafeSelectSingleNode(currentDoc, __("//input[@name='") + fieldName + __("']")).InnerText, accountNumber))
+			if (!BACAccount.AreEqualAccountNumbers(HtmlAgilityPackExtensions.HtmlWebScraper.SafeSelectSingleNode(currentDoc, __("//input[@name='") + fieldName + __("']")).GetAttributeValue("value", ""), accountNumber))
 				throw new ScrapeException(__("KUNDENPROZESS_FEHLERHAFT"), errorMessage);
 			}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private String ReadAccountField(String fieldName) {
-			return HtmlAgilityPackExtensions.HtmlWebScraper.SafeSelectSingleNode(currentDoc, __("//input[@name='") + fieldName + __("']")).InnerText;
+			return HtmlAgilityPackExtensions.HtmlWebScraper.SafeSelectSingleNode(currentDoc, __("//input[@name='") + fieldName + __("']")).GetAttributeValue("value", "");
 			}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -180,9 +180,8 @@ namespace VELSAFEN.Web.Scraper {
 				string txtMsg = "";
 				txtMsg = nd1.InnerText.Trim();
 				if (!String.IsNullOrEmpty(txtMsg)) {
-					// "//ul//li" is also evaluated from the document root, so list items outside
-					// the message div are appended as well.
-					HtmlAgilityPack.HtmlNodeCollection nds = nd1.SelectNodes(__("//ul//li"));
+					// The list items inside the message div are appended.
+					HtmlAgilityPack.HtmlNodeCollection nds = nd1.SelectNodes(__(".//ul//li"));
 					if (nds != null) {
 						foreach (HtmlAgilityPack.HtmlNode nd in nds) {
 							txtMsg = txtMsg + "\n" + nd.InnerText.Trim();
@@ -242,7 +241,7 @@ namespace VELSAFEN.Web.Scraper {
 			HtmlAgilityPack.HtmlNode dialogGiroKonten = currentDoc.DocumentNode.SelectSingleNode(__("//div[@id='messageContainerSelector_dialogRemunerationAccount-") + account.AccountNumber + __("']"));
 			if (dialogGiroKonten == null)
 				dialogGiroKonten = HtmlAgilityPackExtensions.HtmlWebScraper.SafeSelectSingleNode(currentDoc, __("//div[@id='messageContainerSelector_dialogSpecificDispositionAccount-") + account.AccountNumber + __("']"));
-			HtmlAgilityPackExtensions.HtmlSelectBox select = new HtmlAgilityPackExtensions.HtmlSelectBox(HtmlAgilityPackExtensions.HtmlWebScraper.SafeSelectSingleNode(dialogGiroKonten, __("//select")));
+			HtmlAgilityPackExtensions.HtmlSelectBox select = new HtmlAgilityPackExtensions.HtmlSelectBox(HtmlAgilityPackExtensions.HtmlWebScraper.SafeSelectSingleNode(dialogGiroKonten, __(".//select")));
 			// Returns false without posting when the option text is not in the select box.
 			if (select.SelectOptionByText(optionText)) {
 				// make the "value" attributes of all buttons of the form identical
