@@ -104,7 +104,8 @@ namespace Tests
 			Assert.Equal(new[] { "Zinsen", "Q1" }, s.StatementLines[0].PurposeLines);
 			Assert.Empty(s.StatementLines[1].PurposeLines);
 
-			// "Insgesamt" is chosen in the account's own dialog, not the one before it, then the start date goes to both fields.
+			// "Insgesamt" is chosen in the account's own dialog, not the one before it, then the
+			// start date goes to both fields.
 			var posts = scraper.Portal.Requests.Where(r => r.Method == "POST").ToList();
 			Assert.Equal(new[] { "/statement/konto-zeitraum.html", "/statement/konto-umsaetze.html" }, posts.Select(r => r.Path));
 			Assert.Equal("ALL", posts[0].Fields["ansicht"]);
